@@ -300,7 +300,7 @@ namespace dalrabex.Aspects
               {
                 IAspectServerContextLeave serverAspect = (IAspectServerContextLeave)attr;
                 // ReturnValue false with valueParm makes the constraint read "__OutArgs" at
-                // valueParm.Position.
+                // valueParm's index among the by-ref parameters.
                 serverAspect.OnServerContextLeave(transparentProxy, message, 
                   memberInfo, valueParm, false);
               }
@@ -325,8 +325,8 @@ namespace dalrabex.Aspects
             if (typeof(IAspectServerContextLeave).IsAssignableFrom(attrType))
             {
               IAspectServerContextLeave serverAspect = (IAspectServerContextLeave)attr;
-              // The out value is looked up at parameter.Position in "__OutArgs"; if the array is
-              // too short the check is skipped.
+              // The out value is looked up at its index among the by-ref parameters in
+              // "__OutArgs"; if the array is too short the check is skipped.
               serverAspect.OnServerContextLeave(transparentProxy, message, 
                 memberInfo, parameter, false);
             }

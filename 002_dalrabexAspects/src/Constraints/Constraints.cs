@@ -270,11 +270,12 @@ namespace dalrabex.Aspects.Constraints
       else if (parameter!=null)
       {
         object [] args = (object []) message.Properties["__OutArgs"];
+        int index = OutArgIndex(parameter);
 
-        if( args != null && args.Length > parameter.Position )
+        if( args != null && args.Length > index )
         {
           // also able to get argument based on name
-          object parameterValue = args[parameter.Position];
+          object parameterValue = args[index];
           TestConditionAndThrow(parameterValue, targetObject, member, 
             parameter);
         }
@@ -327,15 +328,29 @@ namespace dalrabex.Aspects.Constraints
       else if (parameter!=null)
       {
         object [] args = (object []) message.Properties["__OutArgs"];
+        int index = OutArgIndex(parameter);
 
-        if( args != null && args.Length > parameter.Position )
+        if( args != null && args.Length > index )
         {
           // also able to get argument based on name
-          object parameterValue = args[parameter.Position];
+          object parameterValue = args[index];
           TestConditionAndThrow(parameterValue, targetObject, member, 
             parameter);
         }
       }
+    }
+
+    /// <summary>
+    /// "__OutArgs" holds only the by-ref values, so a parameter's value sits at its index among
+    /// the by-ref parameters of its method.
+    /// </summary>
+    static int OutArgIndex(ParameterInfo parameter)
+    {
+      int index = 0;
+      foreach(ParameterInfo p in ((MethodBase)parameter.Member).GetParameters())
+        if(p.Position < parameter.Position && p.ParameterType.IsByRef)
+          index++;
+      return index;
     }
 
     /// <summary>
@@ -492,9 +507,9 @@ namespace dalrabex.Aspects.Constraints
       if (compareToValue == null)
         return false;
 
-      // The comparison value is converted to the type of the attribute's constant. With an int
-      // constant 5 and a member holding "7", "7" becomes 7 before CompareTo.
-      return TestCompareResult(cmp.CompareTo(Convert.ChangeType(compareToValue,compareValue.GetType())));
+      // The comparison value is converted to the type of the value being checked. With an int
+      // value and a member holding "7", "7" becomes 7 before CompareTo.
+      return TestCompareResult(cmp.CompareTo(Convert.ChangeType(compareToValue,objectValue.GetType())));
       
     }
 
