@@ -43,15 +43,14 @@ namespace dalrabex.Web.Services
 					{
 						SoapInputFilter filter = Activator.CreateInstance(filterType) as SoapInputFilter;
 
-						// Context.Add throws if the key is already there, so a second matching
-						// attribute on the same envelope fails here.
-						envelope.Context.Add("WSEExtension.ProcessMessage.Attribute", attribute);
+						// Each filter sees the attribute it belongs to; a second matching attribute
+						// replaces the first under the same key.
+						envelope.Context["WSEExtension.ProcessMessage.Attribute"] = attribute;
 						filter.ProcessMessage(envelope);
 					}
 				}
 
-				// Client attributes are processed after server attributes, with the same duplicate
-				// key rule.
+				// Client attributes are processed after server attributes, under the same key.
 				attributes = methodInfo.GetCustomAttributes(typeof(IWebServiceClientExtensionAttribute), true);
 				foreach( IWebServiceClientExtensionAttribute attribute in attributes )
 				{
@@ -62,7 +61,7 @@ namespace dalrabex.Web.Services
 					{
 						SoapInputFilter filter = Activator.CreateInstance(filterType) as SoapInputFilter;
 
-						envelope.Context.Add("WSEExtension.ProcessMessage.Attribute", attribute);
+						envelope.Context["WSEExtension.ProcessMessage.Attribute"] = attribute;
 						filter.ProcessMessage(envelope);
 					}
 				}

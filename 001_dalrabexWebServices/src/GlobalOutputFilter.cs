@@ -43,9 +43,9 @@ namespace dalrabex.Web.Services
 					{
 						SoapOutputFilter filter = Activator.CreateInstance(filterType) as SoapOutputFilter;
 
-						// A second matching attribute on the same envelope makes this Add throw
-						// because the key already exists.
-						envelope.Context.Add("WSEExtension.ProcessMessage.Attribute", attribute);
+						// Each filter sees the attribute it belongs to; a second matching attribute
+						// replaces the first under the same key.
+						envelope.Context["WSEExtension.ProcessMessage.Attribute"] = attribute;
 						filter.ProcessMessage(envelope);
 					}
 				}
@@ -61,7 +61,7 @@ namespace dalrabex.Web.Services
 					{
 						SoapOutputFilter filter = Activator.CreateInstance(filterType) as SoapOutputFilter;
 
-						envelope.Context.Add("WSEExtension.ProcessMessage.Attribute", attribute);
+						envelope.Context["WSEExtension.ProcessMessage.Attribute"] = attribute;
 						filter.ProcessMessage(envelope);
 					}
 				}

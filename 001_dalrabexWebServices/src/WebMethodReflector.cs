@@ -100,15 +100,15 @@ namespace dalrabex.Web.Services
 		
 				if (webConfig != null)
 				{
-					// The webServices section is read through reflection by property and field
-					// name, so these names must exist on the section object.
-					Object [] extensions = (Object []) webConfig.GetType().GetProperty("SoapExtensionTypes").GetValue(webConfig, null);
+					// The webServices section is read through reflection by property name, so
+					// these names must exist on the section object and its elements.
+					IEnumerable extensions = (IEnumerable) webConfig.GetType().GetProperty("SoapExtensionTypes").GetValue(webConfig, null);
 		
 					if (extensions != null)
 					{
 						foreach( Object registration in extensions )
 						{
-							Type registeredType = (Type) registration.GetType().GetField("Type").GetValue(registration);
+							Type registeredType = (Type) registration.GetType().GetProperty("Type").GetValue(registration, null);
 		
 							// The first registration assignable from the attribute type creates a
 							// default instance, so the attribute needs a public parameterless

@@ -527,8 +527,9 @@ namespace dalrabex.Web.Services.Schema {
 			{
 				XmlSchema schema = schemas[i];
 				// Compiling fills in ElementType and AttributeType, which the restriction handling
-				// depends on.
-				if( !schema.IsCompiled ) schema.Compile(null);
+				// depends on; an already compiled schema is compiled again for the elements that
+				// this method added.
+				schema.Compile(null);
 			}
 			
 

@@ -111,8 +111,6 @@ namespace dalrabex.Web.Services.Schema
 
 					XmlValidatingReader reader = 
 						new XmlValidatingReader( body.InnerXml, XmlNodeType.Element, context );
-					reader.XmlResolver = null;
-
 					reader.Schemas.Add( schemaCollection );
 					reader.ValidationType = ValidationType.Schema;
 
