@@ -22,10 +22,9 @@ namespace dalrabex.Web.Services
 		/// <param name="envelope"></param>
 		public override void ProcessMessage(SoapEnvelope envelope)
 		{
+			// Left in place, so that on the client the input filters of the response still see the
+			// call's method; PipelineClientProtocol clears it after the call.
 			MethodInfo methodInfo = Thread.GetData( GlobalPipelineHook.slotMethodInfo ) as MethodInfo;
-			// Consumed once; the value set for this call is not seen by a later message on the
-			// thread.
-			Thread.SetData( GlobalPipelineHook.slotMethodInfo, null );
 
 			// if we couldn't get it, this isn't a call to a webmethod...
 			if (methodInfo != null)

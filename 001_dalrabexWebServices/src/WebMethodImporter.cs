@@ -268,9 +268,12 @@ namespace dalrabex.Web.Services
 
 				serviceImporter.Import( codeNamespace, codeUnit );
 			
-				// Takes the first generated type as the proxy class; the nested import must put it
-				// first.
-				CodeTypeDeclaration mainClass = codeNamespace.Types[0];
+				// Takes the generated type named like the proxy class; other importers may have put
+				// their own types before it.
+				CodeTypeDeclaration mainClass = null;
+				foreach(CodeTypeDeclaration type in codeNamespace.Types)
+					if (type.Name == importContext.ClassName)
+						mainClass = type;
 				mainClass.Name = mainClass.Name + "Pipeline";
 				// Replaces the first base type so the generated proxy derives from
 				// PipelineClientProtocol and gets its Invoke overrides.

@@ -1,5 +1,9 @@
 using System;
+using System.CodeDom;
+using System.CodeDom.Compiler;
 using System.IO;
+using System.Web.Services.Description;
+using Microsoft.CSharp;
 using System.Text;
 using System.Web;
 using System.Web.Hosting;
@@ -54,7 +58,35 @@ namespace dalrabex.Tests
 			string envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\">" +
 				(header == null ? "" : "<soap:Header>" + header + "</soap:Header>") +
 				"<soap:Body><" + method + " xmlns=\"http://example.org/dalrabex\">" + body + "</" + method + "></soap:Body></soap:Envelope>";
-			return Process(new Request("Example.asmx", "", Encoding.UTF8.GetBytes(envelope), "\"http://example.org/dalrabex/" + method + "\""));
+			int status;
+			return Post("Example.asmx", "\"http://example.org/dalrabex/" + method + "\"", Encoding.UTF8.GetBytes(envelope), out status);
+		}
+
+		public string Post(string page, string soapAction, byte[] body, out int status)
+		{
+			Request request = new Request(page, "", body, soapAction);
+			string response = Process(request);
+			status = request.Status;
+			return response;
+		}
+
+		/// <summary>
+		/// Generates the client proxy code for the example service's WSDL with the importers that
+		/// this host's web.config registers.
+		/// </summary>
+		public string Import()
+		{
+			ServiceDescriptionImporter importer = new ServiceDescriptionImporter();
+			importer.ProtocolName = "Soap";
+			importer.Style = ServiceDescriptionImportStyle.Client;
+			importer.AddServiceDescription(ServiceDescription.Read(new StringReader(Get("Example.asmx", "wsdl"))), null, null);
+			CodeCompileUnit unit = new CodeCompileUnit();
+			CodeNamespace codeNamespace = new CodeNamespace();
+			unit.Namespaces.Add(codeNamespace);
+			importer.Import(codeNamespace, unit);
+			StringWriter code = new StringWriter();
+			new CSharpCodeProvider().GenerateCodeFromCompileUnit(unit, code, new CodeGeneratorOptions());
+			return code.ToString();
 		}
 
 		string Process(Request request)
@@ -69,6 +101,7 @@ namespace dalrabex.Tests
 			byte[] body;
 			string soapAction;
 			internal StringWriter Output;
+			internal int Status = 200;
 
 			internal Request(string page, string query, byte[] body, string soapAction) : this(page, query, body, soapAction, new StringWriter())
 			{
@@ -103,6 +136,11 @@ namespace dalrabex.Tests
 			public override string[][] GetUnknownRequestHeaders()
 			{
 				return soapAction == null ? null : new string[][] { new string[] { "SOAPAction", soapAction } };
+			}
+
+			public override void SendStatus(int statusCode, string statusDescription)
+			{
+				Status = statusCode;
 			}
 
 			public override byte[] GetPreloadedEntityBody()
