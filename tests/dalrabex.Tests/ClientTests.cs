@@ -144,7 +144,7 @@ namespace dalrabex.Tests
 		{
 			StringWriter output = new StringWriter();
 			TextWriter console = Console.Out;
-			Console.SetOut(output);
+			Console.SetOut(TextWriter.Synchronized(output));
 			try
 			{
 				Assert.Equal("Hello Ann", Call(fixture.Proxy("ExampleServicePipeline"), "Greet", "Ann"));
