@@ -60,7 +60,7 @@ public class Program
 		{
 			// a WalkGraph violation carries the inner violation on its third line
 			string[] lines = e.Message.Split('\n');
-			Console.WriteLine("{0}: ConstraintViolationException: {1}{2}", what, lines[0], lines.Length > 2 ? lines[2] : "");
+			Console.WriteLine("{0}: ConstraintViolationException: {1}{2}", what, lines[0], e.ConstraintAttribute is WalkGraphAttribute ? lines[2] : "");
 		}
 	}
 

@@ -35,6 +35,7 @@ namespace dalrabex.Tests
 			Assert.Equal(0, InstallUtil.Main(new string[] { "/u", assembly }));
 			Assert.Equal(0, Entries(repository, typeof(ReflectionHandler).AssemblyQualifiedName).Count);
 			Assert.Equal(0, Entries(repository, typeof(ImportHandler).AssemblyQualifiedName).Count);
+			File.Delete(repository);
 		}
 	}
 }
