@@ -44,18 +44,14 @@ namespace System.Management
 		}
 
 		/// <summary>
-		/// Stores the instance, in place of its stored form if it has one.
+		/// Stores the new instance under an id of its own.
 		/// </summary>
 		public void Put()
 		{
 			XmlDocument repository = Repository.Load();
-			XmlElement instance = Repository.Find(repository, id);
-			if (instance != null)
-				repository.DocumentElement.RemoveChild(instance);
-			if (id == null)
-				id = Guid.NewGuid().ToString();
+			id = Guid.NewGuid().ToString();
 
-			instance = repository.CreateElement("instance");
+			XmlElement instance = repository.CreateElement("instance");
 			instance.SetAttribute("class", className);
 			instance.SetAttribute("id", id);
 			foreach (DictionaryEntry property in properties)
@@ -166,7 +162,7 @@ namespace System.Management
 		internal static XmlElement Find(XmlDocument repository, string id)
 		{
 			foreach (XmlElement instance in repository.DocumentElement.SelectNodes("instance"))
-				if (id != null && instance.GetAttribute("id") == id)
+				if (instance.GetAttribute("id") == id)
 					return instance;
 			return null;
 		}
