@@ -270,9 +270,9 @@ namespace dalrabex.Aspects
         else if (methodInfo.DeclaringType == typeof(object) &&
           (memberInfo.Name.CompareTo("FieldGetter")==0))
         {
-          // Takes the field name from index 1 of "__OutArgs"; unlike the setter, this is the
-          // output argument array.
-          object [] args = (object []) message.Properties["__OutArgs"];
+          // Takes the field name from index 1 of the call's "__Args", as the setter does; the
+          // reply's "__OutArgs" holds only the field's value.
+          object [] args = (object []) message.Properties["__Args"];
           String fieldName = (String) args[1];
 
           // Get the Field info 

@@ -104,10 +104,8 @@ namespace dalrabex.Aspects
         // Enter aspects run synchronously before the call is passed on, so a constraint exception
         // stops the call before it reaches the object.
         BeforeCall(msg);
-        IMessageCtrl ctrl = nextSink.AsyncProcessMessage(msg, replySink);
-        // The reply has not arrived when this runs, so null is passed and AfterCall does nothing;
-        // leave aspects never run for asynchronous calls.
-        AfterCall(null);
+        // The reply has not arrived when this returns, so the leave aspects run in the reply sink.
+        IMessageCtrl ctrl = nextSink.AsyncProcessMessage(msg, new AspectReplySink(this, msg, replySink));
         return ctrl;
       }
       
@@ -117,7 +115,7 @@ namespace dalrabex.Aspects
 		// Exceptions thrown by enter aspects propagate out of this method rather than being turned
 		// into a return message.
 		IMessage response = nextSink.SyncProcessMessage(msg);
-        AfterCall(response);
+        AfterCall(msg, response);
         return response;
       }
       
@@ -140,16 +138,63 @@ namespace dalrabex.Aspects
           AspectDispatcher.TriggerServerContextEnterAspects(Type.GetType(mcm.TypeName), obj, msg, mcm.MethodBase);
         }
       }
-      void AfterCall(IMessage msg)
+      internal void AfterCall(IMessage call, IMessage msg)
       {
         if(msg is IMethodReturnMessage) 
         {
           IMethodReturnMessage monitoringCall = 
             msg as IMethodReturnMessage;
+          // The reply holds only the by-ref values; the call's arguments, such as a field getter's
+          // field name, are handed on under "__Args".
+          msg.Properties["__Args"] = ((IMethodCallMessage)call).Args;
 
           // Leave aspects can throw after the object has already run, so the object's side effects
           // stand even when the result is rejected.
           AspectDispatcher.TriggerServerContextLeaveAspects(Type.GetType(monitoringCall.TypeName), obj, msg, monitoringCall.MethodBase);
+        }
+      }
+    }
+
+    /// <summary>
+    /// Reply sink of an asynchronous call: runs the leave aspects on the reply before handing it
+    /// on; a violation is handed on as the call's exception, as on a synchronous call.
+    /// </summary>
+    internal class AspectReplySink : IMessageSink
+    {
+      AspectObjectSink sink;
+      IMessage call;
+      IMessageSink nextSink;
+
+      internal AspectReplySink(AspectObjectSink sink, IMessage call, IMessageSink nextSink)
+      {
+        this.sink = sink;
+        this.call = call;
+        this.nextSink = nextSink;
+      }
+
+      IMessage IMessageSink.SyncProcessMessage(IMessage msg)
+      {
+        try
+        {
+          sink.AfterCall(call, msg);
+        }
+        catch(Exception e)
+        {
+          msg = new ReturnMessage(e, (IMethodCallMessage)call);
+        }
+        return nextSink.SyncProcessMessage(msg);
+      }
+
+      IMessageCtrl IMessageSink.AsyncProcessMessage(IMessage msg, IMessageSink replySink)
+      {
+        return nextSink.AsyncProcessMessage(msg, replySink);
+      }
+
+      IMessageSink IMessageSink.NextSink
+      {
+        get
+        {
+          return nextSink;
         }
       }
     }

@@ -131,6 +131,17 @@ namespace dalrabex.Tests
 			account.SetMaximum(10);
 			ConstraintViolationException e = Assert.Throws<ConstraintViolationException>(() => account.SetMaximum(9));
 			Assert.Contains("member Minimum", e.Message);
+			Assert.Equal(10, account.Minimum);
+		}
+
+		[Fact]
+		public void AspectObjectChecksReturnValueOfAnAsynchronousCall()
+		{
+			Func<string, string> echo = new Account().Echo;
+			Assert.Equal("x", echo.EndInvoke(echo.BeginInvoke("x", null, null)));
+			IAsyncResult call = echo.BeginInvoke(null, null, null);
+			Assert.True(call.AsyncWaitHandle.WaitOne(10000));
+			Assert.Throws<ConstraintViolationException>(() => echo.EndInvoke(call));
 		}
 
 		[Fact]

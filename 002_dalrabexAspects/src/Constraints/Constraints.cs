@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
+using System.Runtime.Serialization;
 using System.ComponentModel;
 using System.Collections;
 
@@ -128,6 +129,14 @@ namespace dalrabex.Aspects.Constraints
       _constraint = constraint;
       _field = member;
       _parameter = parameter;
+    }
+
+    /// <summary>
+    /// Rebuilds a violation marshalled back from another context or domain; only the exception's
+    /// own data (message, argument name and value) travels, not the members below.
+    /// </summary>
+    protected ConstraintViolationException(SerializationInfo info, StreamingContext context) : base(info, context)
+    {
     }
     
     protected internal object _container;
