@@ -209,13 +209,12 @@ namespace dalrabex.Web.Services
 						// if one of the defined parts matches one of the requested header names,
 						// the method importer is invoked.
 						foreach( XmlQualifiedName potentialMatch in headerNames )
-							if ( part.Element == potentialMatch )
+							if ( part.Element == potentialMatch && extensions.Contains( binding ) )
 							{
-								// Removes only the first matching binding and then returns,
-								// because removing from the collection while enumerating it would
-								// break the loop.
+								// FindAll returned a copy of the bindings, so removing one here
+								// leaves the loop intact; a binding is removed once, however many
+								// of its parts match.
 								extensions.Remove( binding );
-								return;
 							}
 					}
 			}

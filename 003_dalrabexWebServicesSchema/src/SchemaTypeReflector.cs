@@ -93,6 +93,9 @@ namespace dalrabex.Web.Services.Schema {
 			else if( elementOrAttribute is XmlSchemaElement ) 
 				restriction.BaseTypeName = ((XmlSchemaElement) elementOrAttribute).SchemaTypeName;
 			else return;
+			// A member of a type shared with a method reflected earlier already holds its restriction
+			// and no type name to derive from, so it is left as it is.
+			if( restriction.BaseTypeName == null || restriction.BaseTypeName.IsEmpty ) return;
 			// Facets from every matching attribute land on one restriction, so two attributes
 			// giving the same facet both end up in the schema.
 			AddFacets(restriction, facetAttributes);

@@ -139,8 +139,9 @@ namespace dalrabex.Web.Services.Schema
 				// flowing.
 				if( message.Stage == SoapMessageStage.AfterSerialize )
 				{
+					// The serializer left the chained stream at its end; the wire stream can't seek.
+					intermediateStream.Position = 0;
 					Copy(intermediateStream, originalStream);
-					originalStream.Position = 0;
 				}
 				else if( message.Stage == SoapMessageStage.BeforeDeserialize )
 				{
@@ -192,9 +193,9 @@ namespace dalrabex.Web.Services.Schema
 			BinaryReader reader = new BinaryReader(from);
 			BinaryWriter writer = new BinaryWriter(to);
 
-			// Need to handle differently for the ConnectStream class where we know that Length is
-			// not supported.
-			if( from.GetType().Name == "ConnectStream" )
+			// Need to handle differently for a network stream (ConnectStream, Mono's
+			// WebConnectionStream) where we know that Length is not supported.
+			if( !from.CanSeek )
 			{
 				while(true)
 				{

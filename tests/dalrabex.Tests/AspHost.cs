@@ -35,7 +35,8 @@ namespace dalrabex.Tests
 			string service = Path.Combine(RepositoryRoot(), "example", "service");
 			Directory.CreateDirectory(Path.Combine(app, "bin"));
 			File.Copy(Path.Combine(service, "Example.asmx"), Path.Combine(app, "Example.asmx"));
-			File.WriteAllText(Path.Combine(app, "Wide.asmx"), "<%@ WebService Language=\"C#\" Class=\"dalrabex.Tests.WideService\" %>");
+			foreach (string name in new string[] { "Wide", "Marked", "Order" })
+				File.WriteAllText(Path.Combine(app, name + ".asmx"), "<%@ WebService Language=\"C#\" Class=\"dalrabex.Tests." + name + "Service\" %>");
 			File.WriteAllText(Path.Combine(app, "web.config"),
 				File.ReadAllText(Path.Combine(service, "web.config")).Replace("</webServices>", extraWebServices + "</webServices>"));
 			foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))

@@ -16,7 +16,8 @@ using Xunit;
 namespace dalrabex.Tests
 {
 	/// <summary>
-	/// A hand-written client proxy method with [Validation] and a constraint on its parameter.
+	/// A hand-written client proxy: a method with [Validation] and a constraint on its parameter, and
+	/// one with schema validation but no schema loaders, whose messages pass unvalidated.
 	/// </summary>
 	[WebServiceBinding(Name = "ExampleServiceSoap", Namespace = "http://example.org/dalrabex")]
 	public class Calculator : SoapHttpClientProtocol
@@ -26,6 +27,13 @@ namespace dalrabex.Tests
 		public int Divide(int dividend, [NotEqualTo(0)] int divisor)
 		{
 			return (int)Invoke("Divide", new object[] { dividend, divisor })[0];
+		}
+
+		[Validation(MessageValidationType.Schema)]
+		[SoapDocumentMethod("http://example.org/dalrabex/Grade", RequestNamespace = "http://example.org/dalrabex", ResponseNamespace = "http://example.org/dalrabex")]
+		public string Grade(int percent)
+		{
+			return (string)Invoke("Grade", new object[] { percent })[0];
 		}
 	}
 
@@ -161,6 +169,7 @@ namespace dalrabex.Tests
 			calculator.Url = fixture.Url + "Example.asmx";
 			object proxy = fixture.Proxy("ExampleService");
 			Assert.Equal(5, calculator.Divide(10, 2));
+			Assert.Equal("pass", calculator.Grade(70));
 			Assert.Equal("pass", Call(proxy, "Grade", 70));
 			int before = fixture.Requests;
 			Assert.Throws<ConstraintViolationException>(() => calculator.Divide(10, 0));

@@ -1,7 +1,11 @@
 using System;
 using System.Text.RegularExpressions;
+using System.Web;
 using System.Web.Services;
+using dalrabex.Aspects.Constraints;
 using dalrabex.Web.Services;
+using Microsoft.Web.Services;
+using Microsoft.Web.Services.Messaging;
 using Example;
 using Xunit;
 
@@ -28,6 +32,54 @@ namespace dalrabex.Tests
 	public class WideReflector : TraceReflector
 	{
 		public override Type AttributeType { get { return typeof(PipelineExtension); } }
+	}
+
+	/// <summary>
+	/// A web method with two extension attributes that have input filters; each filter adds its
+	/// attribute's mark, and the method returns the marks.
+	/// </summary>
+	public class MarkedService : WebService
+	{
+		[WebMethod, PipelineExtension, Marked("a"), Marked("b")]
+		public string Marks()
+		{
+			return (string)Context.Items["Marks"];
+		}
+	}
+
+	[AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+	public class MarkedAttribute : Attribute, IWebServiceExtensionAttribute
+	{
+		public string Mark;
+		public MarkedAttribute(string mark) { Mark = mark; }
+		public Type InputFilterType { get { return typeof(MarkInputFilter); } }
+		public Type OutputFilterType { get { return null; } }
+	}
+
+	public class MarkInputFilter : SoapInputFilter
+	{
+		public override void ProcessMessage(SoapEnvelope envelope)
+		{
+			HttpContext.Current.Items["Marks"] += ((MarkedAttribute)envelope.Context["WSEExtension.ProcessMessage.Attribute"]).Mark;
+		}
+	}
+
+	/// <summary>
+	/// Two web methods sharing a parameter class whose field carries facets.
+	/// </summary>
+	public class OrderService : WebService
+	{
+		[WebMethod]
+		public int Place(Order order) { return order.Quantity; }
+
+		[WebMethod]
+		public int Check(Order order) { return order.Quantity; }
+	}
+
+	public class Order
+	{
+		[GreaterThan(0), LessThan(10)]
+		public int Quantity;
 	}
 
 	public class ServiceHostFixture
@@ -73,12 +125,28 @@ namespace dalrabex.Tests
 		}
 
 		[Fact]
+		public void WsdlKeepsTheFacetsOfAParameterClassSharedByTwoMethods()
+		{
+			string wsdl = Regex.Replace(host.Get("Order.asmx", "wsdl"), @"\s+", " ");
+			Assert.Matches("name=\"Quantity\"> <s:simpleType> <s:restriction base=\"s:int\"> <s:minExclusive value=\"0\" /> <s:maxExclusive value=\"10\" />", wsdl);
+		}
+
+		[Fact]
 		public void PipelineRunsTheFiltersOfEveryExtensionAttributeWithMethodAndAttributeInContext()
 		{
 			string response = host.Call("Greet", "<name>Ann</name>", "<Trace xmlns=\"http://example.org/trace\">abc</Trace>");
 			Assert.Contains("<GreetResult>Hello Ann</GreetResult>", response);
 			Assert.Matches("<t:Traced method=\"Greet\" attribute=\"TracedAttribute\"[^>]*>abc</t:Traced>", response);
 			Assert.Matches("<t:Stamped[^>]*>StampedAttribute</t:Stamped>", response);
+		}
+
+		[Fact]
+		public void PipelineRunsTheInputFiltersOfEveryExtensionAttribute()
+		{
+			int status;
+			string response = host.Post("Marked.asmx", "\"http://tempuri.org/Marks\"", System.Text.Encoding.UTF8.GetBytes(
+				"<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><Marks xmlns=\"http://tempuri.org/\"/></soap:Body></soap:Envelope>"), out status);
+			Assert.Matches("<MarksResult>(ab|ba)</MarksResult>", response);
 		}
 
 		[Fact]
