@@ -71,7 +71,7 @@ namespace dalrabex.Web.Services.Schema
 
 					// load the arguments document into a validating reader
 					XmlNamespaceManager nsmgr = new XmlNamespaceManager( xmlDocument.NameTable );
-					nsmgr.AddNamespace( "soap", "http://schemas.xmlsoap.org/soap/envelope/" );
+					nsmgr.AddNamespace( "soap", SoapEnvelope.NamespaceUri );
 
 					XmlNode body = xmlDocument.SelectSingleNode( "//soap:Body", nsmgr );
 

@@ -3,7 +3,8 @@ using System;
 namespace dalrabex.Web.Services
 {
 	/// <summary>
-	/// These strings must stay equal to the literal keys used by the filters and the named slot.
+	/// Keys of the envelope's context and name of the thread's data slot; filters outside this
+	/// assembly read the context under the same strings.
 	/// </summary>
 	internal class ContextKeys
 	{

@@ -45,7 +45,7 @@ namespace dalrabex.Web.Services
 
 						// Each filter sees the attribute it belongs to; a second matching attribute
 						// replaces the first under the same key.
-						envelope.Context["WSEExtension.ProcessMessage.Attribute"] = attribute;
+						envelope.Context[ContextKeys.Attribute] = attribute;
 						filter.ProcessMessage(envelope);
 					}
 				}
@@ -61,7 +61,7 @@ namespace dalrabex.Web.Services
 					{
 						SoapInputFilter filter = Activator.CreateInstance(filterType) as SoapInputFilter;
 
-						envelope.Context["WSEExtension.ProcessMessage.Attribute"] = attribute;
+						envelope.Context[ContextKeys.Attribute] = attribute;
 						filter.ProcessMessage(envelope);
 					}
 				}

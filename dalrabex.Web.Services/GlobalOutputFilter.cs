@@ -31,7 +31,7 @@ namespace dalrabex.Web.Services
 			{
 				object[] attributes = methodInfo.GetCustomAttributes(typeof(IWebServiceExtensionAttribute), true);
 				// Added before any filter runs so every filter can read the method under this key.
-				envelope.Context.Add("WSEExtension.ProcessMessage.MethodInfo", methodInfo);
+				envelope.Context.Add(ContextKeys.MethodInfo, methodInfo);
 				
 				foreach( IWebServiceExtensionAttribute attribute in attributes )
 				{
@@ -44,7 +44,7 @@ namespace dalrabex.Web.Services
 
 						// Each filter sees the attribute it belongs to; a second matching attribute
 						// replaces the first under the same key.
-						envelope.Context["WSEExtension.ProcessMessage.Attribute"] = attribute;
+						envelope.Context[ContextKeys.Attribute] = attribute;
 						filter.ProcessMessage(envelope);
 					}
 				}
@@ -60,7 +60,7 @@ namespace dalrabex.Web.Services
 					{
 						SoapOutputFilter filter = Activator.CreateInstance(filterType) as SoapOutputFilter;
 
-						envelope.Context["WSEExtension.ProcessMessage.Attribute"] = attribute;
+						envelope.Context[ContextKeys.Attribute] = attribute;
 						filter.ProcessMessage(envelope);
 					}
 				}

@@ -28,9 +28,9 @@ namespace dalrabex.Web.Services
 			// filters already configured.
 			WebServicesConfiguration.FilterConfiguration.OutputFilters.Insert( 0, new GlobalOutputFilter() );
 
-			slotMethodInfo = Thread.GetNamedDataSlot("WSEExtension.ProcessMessage.MethodInfo");
+			slotMethodInfo = Thread.GetNamedDataSlot(ContextKeys.MethodInfo);
 			if ( slotMethodInfo == null )
-				Thread.AllocateNamedDataSlot("WSEExtension.ProcessMessage.MethodInfo");
+				Thread.AllocateNamedDataSlot(ContextKeys.MethodInfo);
 
 		}
 

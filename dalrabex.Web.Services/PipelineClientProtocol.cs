@@ -22,11 +22,11 @@ namespace dalrabex.Web.Services
 
 		static PipelineClientProtocol()
 		{
-			slotMethodInfo = Thread.GetNamedDataSlot("WSEExtension.ProcessMessage.MethodInfo");
+			slotMethodInfo = Thread.GetNamedDataSlot(ContextKeys.MethodInfo);
 			// Another class may already have allocated the slot; allocating the same name twice
 			// would throw.
 			if ( slotMethodInfo == null )
-				slotMethodInfo = Thread.AllocateNamedDataSlot("WSEExtension.ProcessMessage.MethodInfo");
+				slotMethodInfo = Thread.AllocateNamedDataSlot(ContextKeys.MethodInfo);
 		}
 
 		public PipelineClientProtocol()
