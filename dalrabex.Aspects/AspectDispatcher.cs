@@ -41,7 +41,7 @@ namespace dalrabex.Aspects
           // The sink is built with a null next sink and its reply is discarded; only its side
           // effects count.
           IMessageSink nextSink = conSrvCtSnk.GetServerContextSink(null);
-          IMessage retMsg = nextSink.SyncProcessMessage(message);
+          nextSink.SyncProcessMessage(message);
         }
       }
       
@@ -191,7 +191,7 @@ namespace dalrabex.Aspects
         {
           System.Runtime.Remoting.Contexts.IContributeServerContextSink conSrvCtSnk = attr as System.Runtime.Remoting.Contexts.IContributeServerContextSink;
           IMessageSink nextSink = conSrvCtSnk.GetServerContextSink(null);
-          IMessage retMsg = nextSink.SyncProcessMessage(message);
+          nextSink.SyncProcessMessage(message);
         }
       }
       

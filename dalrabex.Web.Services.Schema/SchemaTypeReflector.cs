@@ -362,7 +362,7 @@ namespace dalrabex.Web.Services.Schema {
 
 					if( complexType.Particle != null && complexType.Particle is XmlSchemaSequence ) 
 					{
-						XmlSchemaParticle particle = complexType.Particle as XmlSchemaParticle;
+						XmlSchemaParticle particle = complexType.Particle;
 						XmlSchemaSequence sequence = particle as XmlSchemaSequence;
 						foreach( XmlSchemaObject item in sequence.Items ) 
 						{
@@ -654,7 +654,7 @@ namespace dalrabex.Web.Services.Schema {
 						for (int j = 0; j < attribCount; j ++) 
 						{
 							// The schematype of the parameter
-							SchemaTypeAttribute attribute = (SchemaTypeAttribute) attribs[j];
+							SchemaTypeAttribute attribute = attribs[j];
 
 							// Check if the namespace currently exists, otherwise create it...
 							bool schemaexists = false;
@@ -748,7 +748,7 @@ namespace dalrabex.Web.Services.Schema {
 								{
 									tempSchemaElement.Name = parameter.Name;
 									if( attribCount > 1 ) tempSchemaElement.Name += j.ToString();
-									tempSchemaElement.SchemaTypeName = new XmlQualifiedName(attribute.typeRef, attribute.namespaceUri);;
+									tempSchemaElement.SchemaTypeName = new XmlQualifiedName(attribute.typeRef, attribute.namespaceUri);
 								}
 
 								if (attribCount == 1) 

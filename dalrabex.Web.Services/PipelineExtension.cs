@@ -104,9 +104,6 @@ namespace dalrabex.Web.Services
 				if (message.Stage == SoapMessageStage.BeforeSerialize ||
 					message.Stage == SoapMessageStage.AfterDeserialize)
 				{
-					// This array is not used below; dispatch goes through AspectDispatcher.
-					object[] attributes = message.MethodInfo.GetCustomAttributes(typeof(IWebServiceExtensionAttribute));
-
 					Hashtable tableMessage = new Hashtable();
 					SimpleMessageWrapper smw = new SimpleMessageWrapper(tableMessage);
 					// The keys "__TypeName", "__Args", "__OutArgs" and "__Return" form the

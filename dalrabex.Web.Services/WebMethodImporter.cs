@@ -2,7 +2,6 @@ using System;
 using System.CodeDom;
 using System.CodeDom.Compiler;
 using System.Xml;
-using System.Xml.Schema;
 using System.Web.Services.Description;
 using System.Web.Services.Protocols;
 using System.Runtime.Remoting.Messaging;
@@ -133,9 +132,6 @@ namespace dalrabex.Web.Services
 			// iterate over all the soap header bindings
 			foreach( SoapHeaderBinding binding in extensions.FindAll(typeof(SoapHeaderBinding)) )
 			{
-				// get the message that the header matches...
-				XmlQualifiedName qualifiedName = binding.Message;
-
 				// get the message definition...
 				ServiceDescription description = 
 					importContext.ServiceDescriptions[ binding.Message.Namespace ];
@@ -150,9 +146,6 @@ namespace dalrabex.Web.Services
 					// must be defined as an element...
 					if (part.Element != null && !part.Element.IsEmpty)
 					{
-						// get the schema...
-						XmlSchema schema = importContext.Schemas[ part.Element.Namespace ];
-					
 						// if one of the defined parts matches one of the requested header names,
 						// the method importer is invoked.
 						foreach( XmlQualifiedName potentialMatch in headerNames )
@@ -189,9 +182,6 @@ namespace dalrabex.Web.Services
 			// iterate over all the soap header bindings
 			foreach( SoapHeaderBinding binding in extensions.FindAll(typeof(SoapHeaderBinding)) )
 			{
-				// get the message that the header matches...
-				XmlQualifiedName qualifiedName = binding.Message;
-
 				// get the message definition...
 				ServiceDescription description = 
 					importContext.ServiceDescriptions[ binding.Message.Namespace ];
@@ -203,9 +193,6 @@ namespace dalrabex.Web.Services
 					// must be defined as an element...
 					if (part.Element != null && !part.Element.IsEmpty)
 					{
-						// get the schema...
-						XmlSchema schema = importContext.Schemas[ part.Element.Namespace ];
-					
 						// if one of the defined parts matches one of the requested header names,
 						// the method importer is invoked.
 						foreach( XmlQualifiedName potentialMatch in headerNames )

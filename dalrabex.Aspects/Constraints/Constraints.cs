@@ -66,7 +66,7 @@ namespace dalrabex.Aspects.Constraints
                 ObjectToValidate,member,null);
             // constraints applied to properties
             else if(propertyInfo != null)
-              constraintAttribute.TestConditionAndThrow(propertyInfo.GetValue(ObjectToValidate,(object [])null),
+              constraintAttribute.TestConditionAndThrow(propertyInfo.GetValue(ObjectToValidate,null),
                 ObjectToValidate,propertyInfo,null);
         }
     }
@@ -104,7 +104,7 @@ namespace dalrabex.Aspects.Constraints
             }
             // constraints applied to properties
             else if(propertyInfo != null && !constraintAttribute.TestCondition(propertyInfo.GetValue(ObjectToValidate,
-              (object [])null),ObjectToValidate,propertyInfo,null))
+              null),ObjectToValidate,propertyInfo,null))
               validationArray.Add(propertyInfo);
         }
       
